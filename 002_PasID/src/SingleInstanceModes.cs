@@ -1,0 +1,14 @@
+using System.Windows;
+using System.Windows.Interop;
+
+namespace PasID
+{
+    /// <summary>
+    /// Modes for the single-instance check. NotInited is the default (0) value.
+    /// </summary>
+    public enum SingleInstanceModes
+    {
+        NotInited,
+        ForEveryUser
+    }
+}
