@@ -53,7 +53,7 @@ namespace PasID
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-          
+            DialogResult = true;
         }
     }
 }

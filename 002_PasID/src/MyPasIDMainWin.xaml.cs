@@ -160,6 +160,18 @@ namespace PasID
 			{
 				this.proxyPassword = "";
 			}
+			// Version notice, once a run, until "do not show again" is stored for the running version.
+			string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+			if (!alreadyAsk && (m_oConfig.IsAsk || m_oConfig.VersionQuestion != version))
+			{
+				alreadyAsk = true;
+				if (WinVersion.Show(this) == false)
+				{
+					m_oConfig.IsAsk = false;
+					m_oConfig.VersionQuestion = version;
+					SaveConfig(m_oConfig);
+				}
+			}
 		}
 		/// <summary>
 		/// Creates the folder if it is missing. File.CreateText replaces any existing file.

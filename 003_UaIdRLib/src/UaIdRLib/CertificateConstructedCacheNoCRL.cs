@@ -1,5 +1,4 @@
 using BridaVia;
-using BridaVia.Binding;
 using BridaVia.Certificates;
 using BridaVia.Transport;
 

@@ -14,11 +14,6 @@ namespace UaIdRLib
 internal partial class SodEngine
 {
 	static CryptoAlgorithmFactory algs = new BridaVia2.InternationalAlgFactory2();
-	CertstoreCms trustedIcao;
-	CertstoreCms trustedUa;
-	CertstoreCms trustedUaRoots;
-	SodParams onlineParams;
-	byte[] lastKeyID;
 
 	private void ActivateDebug01()
 	{
