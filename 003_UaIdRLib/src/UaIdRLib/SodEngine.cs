@@ -9,12 +9,7 @@ namespace UaIdRLib
     using BridaVia;
     using BridaVia.Certificates;
 
-
-
-
     using Org.BouncyCastle.X509.Store;
-
-
 
     internal partial class SodEngine
     {
