@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Navigation;
 using AForge.Video;
 using AForge.Video.DirectShow;
 using UaIdRLib;
@@ -55,8 +54,6 @@ namespace PasID
         void Page_Loaded(object sender, RoutedEventArgs e)
         {
             win = (MainWindow)Window.GetWindow(this);
-            // Pages are switched by the program only, not by the frame's back and forward buttons.
-            win.frame.NavigationUIVisibility = NavigationUIVisibility.Hidden;
             if ((myThread != null && myThread.IsAlive) || (findThread != null && findThread.IsAlive))
             {
                 return;

@@ -13,12 +13,9 @@ namespace PasID
         // Kept for the life of the process, so the named event stays open while the program runs.
         private static EventWaitHandle wakeEvent;
 
-        public static void Make(string name, Application app)
-        {
-            Make(name, app, SingleInstanceModes.ForEveryUser);
-        }
+        private static SingleInstanceModes mode = SingleInstanceModes.ForEveryUser;
 
-        public static void Make(string name, Application app, SingleInstanceModes mode)
+        public static void Make(string name, Application app)
         {
             // ForEveryUser gives each user his own running copy; otherwise the name alone counts.
             string eventName = name + "_SingleInstance";
