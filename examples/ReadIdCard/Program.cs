@@ -25,14 +25,13 @@ static class Program
         if (args.Length < 1)
         {
             Console.Error.WriteLine("usage: ReadIdCard <CAN | MRZ | -> [collect mode] [validation mode] [--test-certs]");
-            Console.Error.WriteLine("         [--online <trusted folder> <cache folder> <host:port;...>] [--out <folder>]");
+            Console.Error.WriteLine("         [--online <trusted folder> <cache folder> <host:port;...>]");
             Console.Error.WriteLine("  collect mode: basic photo signature photosig (default) extended extended-debug debug, or hex");
             Console.Error.WriteLine("  validation mode: manual (default) basic fullwoua full, or hex");
             return 2;
         }
         string password = args[0] == "-" ? "" : args[0];
         int cm = IdCardReader.CM_PHOTOSIG, vm = IdCardReader.VM_MANUAL, pos = 0;
-        string outFolder = ".";
         var reader = new IdCardReader();
         for (int i = 1; i < args.Length; i++)
         {
@@ -40,7 +39,6 @@ static class Program
             {
                 case "--test-certs": reader.setTestCertsAllowed(true); break;
                 case "--online": reader.setOnlineSources(args[i + 1], args[i + 2], args[i + 3], null, 0, null, null); i += 3; break;
-                case "--out": outFolder = args[++i]; break;
                 default:
                     if (pos++ == 0)
                         cm = Mode(args[i], ("basic", IdCardReader.CM_BASIC), ("photo", IdCardReader.CM_PHOTO),
@@ -94,9 +92,8 @@ static class Program
         foreach (var (name, data) in new[] { ("portrait.jpg", reader.getPortrait()), ("signature.jpg", reader.getSignatureOrMark()) })
         {
             if (data == null) continue;
-            string file = Path.Combine(outFolder, name);
-            File.WriteAllBytes(file, data);
-            Show(name == "portrait.jpg" ? "Portrait" : "Signature image", file + " (" + data.Length + " bytes)");
+            File.WriteAllBytes(name, data);
+            Show(name == "portrait.jpg" ? "Portrait" : "Signature image", name + " (" + data.Length + " bytes)");
         }
         byte[][] signers = reader.getSignedByCertificates();
         if (signers != null)
