@@ -10,6 +10,11 @@ fi
 if ! pgrep -x pcscd >/dev/null; then
     pcscd
     trap 'pkill -x pcscd' EXIT
+    # the vpcd readers are up when pcscd listens for their cards
+    for i in $(seq 20); do
+        ss -ltn 2>/dev/null | grep -q ':35963 ' && break
+        sleep 0.5
+    done
 fi
 dotnet build Security.sln
 dotnet test tests/Security.Tests/Security.Tests.csproj --no-build
