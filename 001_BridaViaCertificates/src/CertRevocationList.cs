@@ -20,12 +20,7 @@ namespace BridaVia.Certificates {
                 || Ddec.DerGetElementBuf(encoded, "SssG", out byte[] sig) != Ddec.DERRET_OK) {
                 throw new CertificateException("Bad revocation list structure");
             }
-            List<byte[]> fields = new List<byte[]>();
-            Ddec.DerSearchRec r;
-            Ddec.DerFindElementInit(tbs, "S", out r);
-            while (Ddec.DerFindNextElement(ref r) == Ddec.DERRET_OK) {
-                fields.Add(r.der.Copy(r.size));
-            }
+            List<byte[]> fields = Ddec.DerGetChildren(tbs, "S");
             // The version INTEGER is optional.
             int i = fields.Count > 0 && fields[0][0] == 0x02 ? 1 : 0;
             if (fields.Count < i + 3 || fields[i][0] != 0x30 || fields[i + 1][0] != 0x30) {
@@ -38,10 +33,9 @@ namespace BridaVia.Certificates {
                 nextUpdate = Certificate.parseTime(fields[i++]);
             }
             if (i < fields.Count && fields[i][0] == 0x30) {
-                Ddec.DerFindElementInit(fields[i++], "S", out r);
-                while (Ddec.DerFindNextElement(ref r) == Ddec.DERRET_OK) {
+                foreach (byte[] entry in Ddec.DerGetChildren(fields[i++], "S")) {
                     byte[] serial;
-                    if (Ddec.DerGetElementBuf(r.der, "SI", out serial) != Ddec.DERRET_OK) {
+                    if (Ddec.DerGetElementBuf(entry, "SI", out serial) != Ddec.DERRET_OK) {
                         throw new CertificateException("Bad revoked entry");
                     }
                     revoked.Add(serial);

@@ -27,12 +27,7 @@ namespace BridaVia {
                 || Ddec.DerGetElementBuf(encoded, "SssG", out byte[] sig) != Ddec.DERRET_OK) {
                 throw new CertificateException("Bad certificate structure");
             }
-            List<byte[]> fields = new List<byte[]>();
-            Ddec.DerSearchRec r;
-            Ddec.DerFindElementInit(tbs, "S", out r);
-            while (Ddec.DerFindNextElement(ref r) == Ddec.DERRET_OK) {
-                fields.Add(r.der.Copy(r.size));
-            }
+            List<byte[]> fields = Ddec.DerGetChildren(tbs, "S");
             // The version [0] is optional.
             int i = fields.Count > 0 && fields[0][0] == 0xA0 ? 1 : 0;
             if (fields.Count < i + 6 || fields[i][0] != 0x02 || fields[i + 1][0] != 0x30

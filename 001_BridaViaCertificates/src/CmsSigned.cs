@@ -65,13 +65,9 @@ namespace BridaVia.Certificates {
         }
 
         private static List<byte[]> children(byte[] der, string tpl) {
-            List<byte[]> res = new List<byte[]>();
-            Ddec.DerSearchRec r;
-            if (Ddec.DerFindElementInit(der, tpl, out r) != Ddec.DERRET_OK) {
+            List<byte[]> res = Ddec.DerGetChildren(der, tpl);
+            if (res == null) {
                 throw new DsException("Bad CMS structure");
-            }
-            while (Ddec.DerFindNextElement(ref r) == Ddec.DERRET_OK) {
-                res.Add(r.der.Copy(r.size));
             }
             return res;
         }

@@ -1,5 +1,6 @@
 namespace BridaVia {
     using System;
+    using System.Collections.Generic;
     using System.Text;
 
     /// <summary>
@@ -296,6 +297,22 @@ namespace BridaVia {
             rec.size = content + len - rec.next;
             rec.next += rec.size;
             return DERRET_OK;
+        }
+
+        /// <summary>
+        /// The whole TLVs of the children of the container the template names; null when it does
+        /// not fit.
+        /// </summary>
+        internal static List<byte[]> DerGetChildren(byte[] d, string tpl) {
+            DerSearchRec r;
+            if (DerFindElementInit(d, tpl, out r) != DERRET_OK) {
+                return null;
+            }
+            List<byte[]> res = new List<byte[]>();
+            while (DerFindNextElement(ref r) == DERRET_OK) {
+                res.Add(r.der.Copy(r.size));
+            }
+            return res;
         }
 
         private static int getOid(byte[] d, int pos, string tpl, out string oid) {
