@@ -114,6 +114,8 @@ namespace VirtualIdCard
                 catch (Exception) { plain = null; }
                 if (plain == null) { sm = null; return Sw(0x6988); }
                 byte[] res = Execute(plain, out int sw);
+                // without DO97 the command has no Le, so no response data comes back (ISO 7816-4)
+                if (plain.Le < 0) res = null;
                 return ch.Wrap(res, sw);
             }
             // a plain command ends the secure messaging session

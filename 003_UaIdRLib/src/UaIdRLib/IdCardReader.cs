@@ -303,6 +303,12 @@ namespace UaIdRLib
                 }
                 encAlg.encryptFinal(cmdData, 1, cmdData.Length - 1, cmdData, 1);
                 cmdData = tlvIncase(0x87, cmdData);
+                // A command that expects response data also carries its Le, protected as DO97.
+                if (cmd.Le >= 0)
+                {
+                    Array.Resize(ref cmdData, cmdData.Length + 3);
+                    Array.Copy(new byte[] { 0x97, 0x01, (byte)cmd.Le }, 0, cmdData, cmdData.Length - 3, 3);
+                }
             }
 
             // The header block is padded to a full SSC length, so the block must be at least 5
@@ -847,6 +853,7 @@ namespace UaIdRLib
                             INS = 0x88,
                             P1P2 = 0x0000,
                             Data = nonce,
+                            Le = 0,
                         });
                         // The chip's answer to the nonce is checked here, and a failure is
                         // reported only after signature validation has run.
