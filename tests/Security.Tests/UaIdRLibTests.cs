@@ -8,6 +8,7 @@ using BridaVia2;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
@@ -103,6 +104,22 @@ public class UaIdRLibTests
                 v.update(m.Concat(new byte[] { 0 }).ToArray());
                 Assert.False(v.verify(sig));
             }
+
+        // SHA-384 on P-256: only the hash's leftmost 256 bits count.
+        var rs384 = signer.GenerateSignature(DigestUtilities.CalculateDigest("SHA-384", msgs[0]));
+        var sig384 = new DerSequence(new DerInteger(rs384[0]), new DerInteger(rs384[1])).GetEncoded();
+        var v384 = Algs.getVerifierAlg(null, null, "1.2.840.10045.4.3.3", null, new Certificate(named.GetEncoded()));
+        v384.update(msgs[0]);
+        Assert.True(v384.verify(sig384));
+
+        // A key in compressed form is not read, so the signature is refused.
+        var spki = new SubjectPublicKeyInfo(new AlgorithmIdentifier(X9ObjectIdentifiers.IdECPublicKey, SecObjectIdentifiers.SecP256r1),
+            ((ECPublicKeyParameters)kp.Public).Q.GetEncoded(true));
+        var compressed = new Certificate(new DerSequence(new DerSequence(new DerInteger(1), new DerSequence(), new DerSequence(),
+            new DerSequence(), new DerSequence(), spki), new DerSequence(), new DerBitString(new byte[0])).GetEncoded());
+        var vc = Algs.getVerifierAlg(null, null, "1.2.840.10045.4.3.3", null, compressed);
+        vc.update(msgs[0]);
+        Assert.False(vc.verify(sig384));
     }
 
     [Fact]
@@ -117,6 +134,17 @@ public class UaIdRLibTests
             mac.update(msg, 0, len);
             Assert.Equal(tag, Convert.ToHexString(mac.getDigest()));
         }
+    }
+
+    [Fact]
+    public void AesOfbMatchesSp800_38a()
+    {
+        var iv = H("0410000102030405060708090A0B0C0D0E0F");
+        var data = H("6BC1BEE22E409F96E93D7E117393172AAE2D8A571E03AC9C9EB76FAC45AF8E5130C81C46");
+        new ContentEncryptionAes2(128, 3, 0, iv, H("2B7E151628AED2A6ABF7158809CF4F3C")).encryptFinal(data, 0, 36, out int n);
+        Assert.Equal("3B3FD92EB72DAD20333449F8E83CFB4A7789508D16918F03F53C52DAC54ED8259740051E", Convert.ToHexString(data));
+        new ContentEncryptionAes2(128, 3, 0, iv, H("2B7E151628AED2A6ABF7158809CF4F3C")).decryptFinal(data, 0, 36, out n);
+        Assert.Equal("6BC1BEE22E409F96E93D7E117393172AAE2D8A571E03AC9C9EB76FAC45AF8E5130C81C46", Convert.ToHexString(data));
     }
 
     [Fact]
@@ -135,6 +163,22 @@ public class UaIdRLibTests
         mac.update(eIfd);
         mac.update(H("8000000000000000"));
         Assert.Equal("5F1448EEA8AD90A7", Convert.ToHexString(mac.getDigest()));
+
+        // An extended document number (AB123456789, check digit 5) gives the same keys from a TD1 and a TD3 MRZ.
+        var td1 = new BacEngine();
+        td1.setMechanism("I<UKRAB1234567<895<<<<<<<<<<<<\n8501017M3001012UKR<<<<<<<<<<<0\nNAME<<X<<<<<<<<<<<<<<<<<<<<<<<");
+        var td3 = new BacEngine();
+        td3.setMechanism("P<UKRNAME<<X<<<<<<<<<<<<<<<<<<<<<<<<<<<<<<<<\nAB1234567<UKR8501017M3001012895<<<<<<<<<<<00");
+        byte[] b1 = new byte[8], b3 = new byte[8];
+        td1.getSecmCryptAlg().encryptFinal(s, 0, 8, b1, 0);
+        td3.getSecmCryptAlg().encryptFinal(s, 0, 8, b3, 0);
+        Assert.Equal(b1, b3);
+
+        // A truncated IV stops the cipher's constructor, and its finalizer must not end the process.
+        foreach (var oid in new[] { "0.4.0.127.0.7.2.2.4.2.1", "0.4.0.127.0.7.2.2.4.2.2" })
+            Assert.ThrowsAny<ArgumentException>(() => Algs.getEncryptionAlg(oid, H("0410AABB"), new byte[16]));
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
 
         // Protected SELECT EF.COM with KS_Enc, KS_MAC and SSC 887022120C06C227.
         var enc = Algs.getEncryptionAlg("0.4.0.127.0.7.2.2.4.2.1", null, H("979EC13B1CBFE9DCD01AB0FED307EAE5"));

@@ -73,8 +73,8 @@ namespace BridaVia2
      break;
     case 3: 
      // Stream modes use zero padding internally; the Final methods cut the output back to the
-     // input length.
-     aes.Mode = CipherMode.OFB;
+     // input length. The platform's AES has no OFB, so initKey runs OFB on its ECB encryptor.
+     aes.Mode = CipherMode.ECB;
      aes.Padding = PaddingMode.Zeros;
      break;
     case 4:
@@ -87,7 +87,7 @@ namespace BridaVia2
 
 
   ~ContentEncryptionAes2() {
-   Array.Clear(key,0,key.Length);
+   if (key != null) Array.Clear(key,0,key.Length);
   }
 
 
@@ -178,7 +178,8 @@ namespace BridaVia2
   private void initKey(int algDirection) {
 
    direction = algDirection;
-   if (direction == 1) cpt = aes.CreateEncryptor(key, sync);   // 1 - encrypt
+   if (mode == 3) cpt = new OfbTransform(aes.CreateEncryptor(key, null), sync);   // OFB in both directions
+   else if (direction == 1) cpt = aes.CreateEncryptor(key, sync);   // 1 - encrypt
    else cpt = aes.CreateDecryptor(key, sync);                  // 2 - decrypt
 
   }  // end of initKey
@@ -410,6 +411,43 @@ namespace BridaVia2
 
 
 #endregion
+
+  /// <summary>
+  /// OFB with full-block feedback: the data is XORed with the successive encryptions of the IV.
+  /// The final block may be short and gives as many octets as it takes.
+  /// </summary>
+  private class OfbTransform : ICryptoTransform {
+   private ICryptoTransform ecb;
+   private byte[] register;
+
+   public OfbTransform(ICryptoTransform ecb, byte[] iv) {
+    this.ecb = ecb;
+    register = (byte[])iv.Clone();
+   }
+
+   public int InputBlockSize { get { return 16; } }
+   public int OutputBlockSize { get { return 16; } }
+   public bool CanTransformMultipleBlocks { get { return true; } }
+   public bool CanReuseTransform { get { return false; } }
+
+   public int TransformBlock(byte[] inBuf, int inPos, int count, byte[] outBuf, int outPos) {
+    for (int i = 0; i < count; i++) {
+     if ((i & 15) == 0) register = ecb.TransformFinalBlock(register, 0, 16);
+     outBuf[outPos + i] = (byte)(inBuf[inPos + i] ^ register[i & 15]);
+    }
+    return count;
+   }
+
+   public byte[] TransformFinalBlock(byte[] inBuf, int inPos, int count) {
+    byte[] result = new byte[count];
+    TransformBlock(inBuf, inPos, count, result, 0);
+    return result;
+   }
+
+   public void Dispose() {
+    ecb.Dispose();
+   }
+  }
 
  }  // end of class
 }  // end of namespace

@@ -80,7 +80,7 @@ namespace BridaVia2
 
 
 ~ContentEncryptionDes2Rc2( ) {
- Array.Clear(key, 0, key.Length);
+ if (key != null) Array.Clear(key, 0, key.Length);
 }
 
 

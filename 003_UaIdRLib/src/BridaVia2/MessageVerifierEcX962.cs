@@ -81,7 +81,7 @@ namespace BridaVia2
   }
   if (Ddec.DerGetElementBuf(work2, "SsG", out workBuf) != Ddec.DERRET_OK) return false;
   keyQ = decodeEcPoint(workBuf);
-  return true;
+  return keyQ != null;
  }
 
 

@@ -444,8 +444,16 @@ namespace DalriVel
 			// ECDSA requires r and s to lie in 1..n-1.
 			if (vr.compareTo(EcN) >= 0 || vs.compareTo(EcN) >= 0) return false;
 
-			// The whole hash is read as a big-endian integer and reduced mod n.
+			// The hash is read as a big-endian integer; of a hash longer than n only the leftmost
+			// bits, as many as n has, are kept. Then e is reduced mod n.
 			BigInt e = new BigInt(hash);
+			int excess = hash.Length * 8 - EcN.bitLength();
+			if (excess > 0)
+			{
+				byte[] shift = new byte[excess / 8 + 1];
+				shift[0] = (byte)(1 << (excess % 8));
+				e = e.divide(new BigInt(shift));
+			}
 			e = e.modMul(BigInt.ONE, EcN);       // e = e mod n
 			BigInt w = ModInverse(vs, EcN);         // inverse of vs mod n
 			BigInt u2 = vr.modMul(w, EcN);       // u2 = vr * vs^-1 mod n

@@ -186,12 +186,12 @@ namespace UaIdRLib
             cc(rs, secInfSize);
 
             pace = new PaceEngine(rs.data);
-            int mechanism = 2; // PACE-ECDH-GM-AES-CBC-CMAC-128 for MRZ
-            // A 4-character password is treated as a CAN. Anything else is used with the MRZ
-            // mechanism.
+            int mechanism = 2; // PaceEngine.MODE_CAN: password reference 02, the CAN
+            // A 4-character password is taken as a PIN. Anything else, such as the six-digit CAN,
+            // is used as the CAN.
             if (password.Length == 4)
             {
-                mechanism = (int)3 + 128; // PACE-ECDH-GM-AES-CBC-CMAC-256 for CAN
+                mechanism = (int)3 + 128; // PaceEngine.MODE_PIN1
             }
             byte[] data = pace.setMechanism(mechanism, password);
             cc(rdr.Command("0022C1A4", data));

@@ -52,15 +52,17 @@ namespace UaIdRLib {
             }
             else {
                 // Other documents use the two-line 44-column layout: number at 44, birth date at
-                // 57, expiry at 65, with the extended-number marker at offset 53.
+                // 57, expiry at 65, with the extended-number marker at offset 53. An extended
+                // number keeps its first nine characters at 44; the rest plus its check digit
+                // stand in the optional data at 72.
                 if (mrzData[53] != 0x3C) {
                     sha1.update(mrzData, 44, 10);
                 }
                 else {
                     int len;
-                    for (len = 0; mrzData[64 + len] != 0x3C && len < 7; len++) ;
-                    sha1.update(mrzData, 36, 9);
-                    sha1.update(mrzData, 64, len);
+                    for (len = 0; mrzData[72 + len] != 0x3C && len < 7; len++) ;
+                    sha1.update(mrzData, 44, 9);
+                    sha1.update(mrzData, 72, len);
                 }
                 sha1.update(mrzData, 57, 7);
                 sha1.update(mrzData, 65, 7);
