@@ -39,7 +39,7 @@ namespace PasID
 
                 {
                     
-                    numValueOfChar = (charFromInput[i] - 45);
+                    numValueOfChar = (charFromInput[i] - 55);
                 }
                 else   if (charFromInput[i] =='<')
                 {

@@ -255,6 +255,9 @@ namespace PasID
 					int currentYear=1;
 					int currentMonth=1;
 					int currentDay=1;
+					if (!Int32.TryParse(specific_array[1].Substring(0, 4), out currentYear)) currentYear = 1;
+					if (!Int32.TryParse(specific_array[1].Substring(4, 2), out currentMonth)) currentMonth = 1;
+					if (!Int32.TryParse(specific_array[1].Substring(6, 2), out currentDay)) currentDay = 1;
 					DateTime current = new DateTime(currentYear, currentMonth, currentDay);
 					if(current > max)
 					{

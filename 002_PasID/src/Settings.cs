@@ -104,7 +104,7 @@ namespace PasID
 
 		public IWebProxy GetSettingProxy()
 		{
-			if (string.IsNullOrEmpty(ProxyHost))
+			if (string.IsNullOrWhiteSpace(ProxyHost))
 			{
 				return null;
 			}

@@ -199,13 +199,15 @@ public class CardTests
     [Fact]
     public void PasIdXmlOutputOfValidatedRead()
     {
-        var c = new VirtualCard { FamilyStatus = new() { new[] { "ОДРУЖЕНИЙ;20150620", "НЕ ОДРУЖЕНИЙ;20080215" } } };
+        var c = new VirtualCard { FamilyStatus = new() { new[] { "ОДРУЖЕНИЙ;20150620", "НЕ ОДРУЖЕНИЙ;20080215" } },
+            Addresses = new() { new[] { "М. ЛЬВІВ, ПЛ. РИНОК, БУД. 1;20230301", "М. КИЇВ, ВУЛ. ХРЕЩАТИК, БУД. 1;20200115" } } };
         var sw = new StringWriter();
         new XmlSerializer(typeof(PasID.OutData)).Serialize(sw, new PasID.OutData(Read(c, IdCardReader.VM_FULL, TestCerts)));
         string x = sw.ToString();
         Assert.All(new[] { "<Error>0</Error>", "<Surname>ШЕВЧЕНКО</Surname>", "<Name>ТАРАС ГРИГОРОВИЧ</Name>",
             "<DateOfBirth>15-02-1990</DateOfBirth>", "<Sex>Ч</Sex>", "<DocumentNo>000123456</DocumentNo>",
-            "<DateOfExpiry>01-01-2030</DateOfExpiry>", "<MaritalStatus>ОДРУЖЕНИЙ. Дата внесення змін: 20-06-2015</MaritalStatus>" },
+            "<DateOfExpiry>01-01-2030</DateOfExpiry>", "<MaritalStatus>ОДРУЖЕНИЙ. Дата внесення змін: 20-06-2015</MaritalStatus>",
+            "<RegistrationAddress>М. ЛЬВІВ, ПЛ. РИНОК, БУД. 1. Дата внесення змін: 01-03-2023</RegistrationAddress>" },
             e => Assert.Contains(e, x));
     }
 }
