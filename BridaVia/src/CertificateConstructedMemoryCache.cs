@@ -19,7 +19,7 @@ namespace BridaVia.Certificates {
 
         private List<CrlCacheRecord> crls = new List<CrlCacheRecord>();
         private object cacheMutex = new object();
-        
+
         private string permanentStorage;
         private int maxSlots;
         private int nextLRU;
@@ -73,7 +73,7 @@ namespace BridaVia.Certificates {
         }
 
         public override CertRevocationList getCrl(string uri,
-                                    out int cchs) { // Must be 0 or 1
+                                    out int cchs) {
 
             // The counter is bumped outside the lock, so concurrent callers can share or skip a
             // stamp.
@@ -103,14 +103,14 @@ namespace BridaVia.Certificates {
                 // A null fetch returns null and leaves any existing record untouched.
                 CertRevocationList newcrl = base.getCrl(uri, out cchs);
                 if (newcrl == null) {
-                   return null;
-                }     
+                    return null;
+                }
                 CrlCacheRecord crlrec = new CrlCacheRecord();
                 crlrec.uri = uri;
                 crlrec.crl = newcrl;
                 // A fresh record starts at status 0 with no validity limit, whatever status it
                 // replaces.
-                crlrec.status = 0; 
+                crlrec.status = 0;
                 crlrec.upTo = DateTime.MinValue;
                 crlrec.lru = nextLRU;
                 if (crlIdx >= 0) {
@@ -127,26 +127,26 @@ namespace BridaVia.Certificates {
                         if (crls[i].lru >= crls[crlIdx].lru) {
                             continue;
                         }
-                        crlIdx = i; 
+                        crlIdx = i;
                     }
                     crls[crlIdx] = crlrec;
                 }
                 // The slot index is the file number, so an evicted slot overwrites the same pair
                 // of files.
                 if (permanentStorage != null) {
-                    savePermanentStorage(crlIdx, crls[crlIdx].uri, 
-                                         crls[crlIdx].crl.getEncoded());     
-                }   
+                    savePermanentStorage(crlIdx, crls[crlIdx].uri,
+                                         crls[crlIdx].crl.getEncoded());
+                }
                 return newcrl;
             }
         }
- 
+
         /// <summary>
         /// The base class is told first; the cached record, if present, then gets the same status
         /// and limit.
         /// </summary>
-        public override void setCrlStatus(string uri, 
-                                          int cchs,  // Must be 0 or 1
+        public override void setCrlStatus(string uri,
+                                          int cchs,
                                           DateTime upto) {
             base.setCrlStatus(uri, cchs, upto);
             lock (cacheMutex) {
@@ -162,14 +162,14 @@ namespace BridaVia.Certificates {
         /// Reads CrlEntryN.uri as UTF-8 and CrlEntryN.crl as raw bytes; only IOException means "no
         /// slot", other exceptions propagate.
         /// </summary>
-        protected virtual bool loadPermanentStorage(int slot, 
+        protected virtual bool loadPermanentStorage(int slot,
                                                 out string uri, out byte[] crl) {
             try {
                 string filename = string.Format("CrlEntry{0}.uri", slot);
                 uri = Encoding.UTF8.GetString(File.ReadAllBytes(
-                                                Path.Combine(permanentStorage,filename)));
+                                                Path.Combine(permanentStorage, filename)));
                 filename = string.Format("CrlEntry{0}.crl", slot);
-                crl  = File.ReadAllBytes(Path.Combine(permanentStorage,filename));
+                crl = File.ReadAllBytes(Path.Combine(permanentStorage, filename));
                 return true;
             }
             catch (IOException) {
@@ -178,18 +178,18 @@ namespace BridaVia.Certificates {
                 return false;
             }
         }
-        
+
         /// <summary>
         /// Write failures of type IOException are ignored, so the folder may lag behind memory or
         /// hold a uri without its matching list.
         /// </summary>
-        protected virtual void savePermanentStorage(int slot, 
+        protected virtual void savePermanentStorage(int slot,
                                                 string uri, byte[] crl) {
             try {
                 string filename = string.Format("CrlEntry{0}.uri", slot);
-                File.WriteAllBytes(Path.Combine(permanentStorage,filename), Encoding.UTF8.GetBytes(uri)); 
+                File.WriteAllBytes(Path.Combine(permanentStorage, filename), Encoding.UTF8.GetBytes(uri));
                 filename = string.Format("CrlEntry{0}.crl", slot);
-                File.WriteAllBytes(Path.Combine(permanentStorage,filename), crl);
+                File.WriteAllBytes(Path.Combine(permanentStorage, filename), crl);
             }
             catch (IOException) {
             }

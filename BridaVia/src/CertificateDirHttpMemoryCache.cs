@@ -5,10 +5,10 @@ namespace BridaVia.Certificates {
     /// </summary>
     public class CertificateDirHttpMemoryCache : CertificateConstructedMemoryCache {
         public CertificateDirHttpMemoryCache(string trustedPath, string certPath,
-                                             string proxy, int proxyPort, 
+                                             string proxy, int proxyPort,
                                              string proxyUserName, string proxyUserPassword,
                                              int maxSlots, string permanentStorage)
-        : base(new CertstoreDir(trustedPath), new CertstoreDir(certPath), 
+        : base(new CertstoreDir(trustedPath), new CertstoreDir(certPath),
                new Transport.HttpTransport(proxy, proxyPort, proxyUserName, proxyUserPassword),
                maxSlots, permanentStorage) {
         }

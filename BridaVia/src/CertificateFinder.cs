@@ -13,7 +13,7 @@ namespace BridaVia.Certificates {
         /// Base returns null, meaning not found, for every mode.
         /// </summary>
         public virtual byte[] findCertificate(int fcmMode, byte[] data) {
-            // should be overriden
+            // should be overridden
             return null;
         }
 
@@ -27,7 +27,7 @@ namespace BridaVia.Certificates {
             }
 
             // An identical byte run is accepted without parsing.
-            if (new Pointer(dn,dnOfs).CompareTo(dn2)) {
+            if (new Pointer(dn, dnOfs).CompareTo(dn2)) {
                 return true;
             }
 
@@ -42,26 +42,26 @@ namespace BridaVia.Certificates {
 
             // Walks each element of the set in dn; any element whose OID or value cannot be read
             // makes the result false.
-            Ddec.DerFindElementInit(new Pointer(dn,dnOfs),"S", out r);
+            Ddec.DerFindElementInit(new Pointer(dn, dnOfs),"S", out r);
 
-            while (Ddec.DerFindNextElement(ref r) == 0) {
+            while (Ddec.DerFindNextElement(ref r) == Ddec.DERRET_OK) {
                 // Get OID.
                 string oid = Ddec.TryGetElementOid(r.der, "USD");
                 if (oid == null) {
                     return false;
                 }
-                
-                Pointer p2;
-                int len2;
 
-                if (Ddec.DerGetElementPtr(r.der, "USdX", out p2, out len2) != 0) {
+                Pointer val;
+                int valLen;
+
+                if (Ddec.DerGetElementPtr(r.der, "USdX", out val, out valLen) != Ddec.DERRET_OK) {
                     return false;
                 }
 
                 // The value for the same OID is looked up in dn2; absence or a differing value
                 // fails the match.
                 byte[] val2 = Ddec.TryGetElementBuf(dn2, "f" + oid + "X");
-                if (!p2.CompareTo(val2)) {
+                if (!val.CompareTo(val2)) {
                     return false;
                 }
             }

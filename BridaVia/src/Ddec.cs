@@ -372,7 +372,7 @@ namespace BridaVia {
             }
             int v = (d[ofs] & 0x80) != 0 && len < 4 ? -1 : 0;
             for (int i = 0; i < len; i++) {
-                v = (v << 8) | (d[ofs + i] & 0xFF);
+                v = (v << 8) | d[ofs + i];
             }
             val = v;
             return DERRET_OK;

@@ -33,7 +33,7 @@ namespace BridaVia.Transport {
         }
 
         private static byte[] readResponse(HttpWebRequest req) {
-            using (HttpWebResponse rs = (HttpWebResponse)req.GetResponse())
+            using (WebResponse rs = req.GetResponse())
             using (Stream s = rs.GetResponseStream())
             using (MemoryStream ms = new MemoryStream()) {
                 s.CopyTo(ms);
