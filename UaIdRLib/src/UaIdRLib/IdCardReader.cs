@@ -1,8 +1,6 @@
 using PCSC;
 using System;
 using System.Text;
-using System.Collections.Generic;
-using System.Runtime.ExceptionServices;
 using BridaVia;
 using BridaVia.Algorithms;
 using PCSC.Simplified;
@@ -136,7 +134,7 @@ namespace UaIdRLib
                 tlv = new byte[dataLen + 3];
                 Array.Copy(data, 0, tlv, 3, dataLen);
                 tlv[0] = (byte)tag;
-                tlv[1] = (byte)0x81;
+                tlv[1] = 0x81;
                 tlv[2] = (byte)dataLen;
             }
             return tlv;
@@ -155,8 +153,8 @@ namespace UaIdRLib
                 int tlvSize = Ddec.DerGetTotalSize(ptr);
                 if (ptr.Current == tag)
                 {
-                    int elemSize = Ddec.DerGetElementBuf(ptr, "X", out element);
-                    if (elemSize == 0)
+                    int err = Ddec.DerGetElementBuf(ptr, "X", out element);
+                    if (err == Ddec.DERRET_OK)
                     {
                         return element;
                     }
@@ -168,8 +166,7 @@ namespace UaIdRLib
 
         void paceStart(string password)
         {
-            Response rs = null;
-            rs = rdr.Command("00A4020C02011C"); // select "EF.Card_Access"
+            Response rs = rdr.Command("00A4020C02011C"); // select "EF.Card_Access"
             if (rs.SW12 == 0x6A82) lastErrorCode = ER_UNSUPPORTED_ID;
             cc(rs);
 
@@ -186,12 +183,12 @@ namespace UaIdRLib
             cc(rs, secInfSize);
 
             pace = new PaceEngine(rs.data);
-            int mechanism = 2; // PaceEngine.MODE_CAN: password reference 02, the CAN
+            int mechanism = PaceEngine.MODE_CAN; // password reference 02, the CAN
             // A 4-character password is taken as a PIN. Anything else, such as the six-digit CAN,
             // is used as the CAN.
             if (password.Length == 4)
             {
-                mechanism = (int)3 + 128; // PaceEngine.MODE_PIN1
+                mechanism = PaceEngine.MODE_PIN1;
             }
             byte[] data = pace.setMechanism(mechanism, password);
             cc(rdr.Command("0022C1A4", data));
@@ -207,7 +204,7 @@ namespace UaIdRLib
                 };
                 // Chained General Authenticate steps use CLA 0x10, and the final step must clear
                 // the chaining bit.
-                if (pace.isLastPase())
+                if (pace.isLastPhase())
                 {
                     cmd2.CLA = 0;
                 }
@@ -216,7 +213,7 @@ namespace UaIdRLib
                 rs = rdr.Transmit(cmd2);
                 // Only a failure on the last step means the password is wrong. Earlier failures
                 // keep the previous error code.
-                if ((rs.SW12 != 0x9000)&&(pace.isLastPase())) lastErrorCode = ER_INCORRECT_CAN ;
+                if ((rs.SW12 != 0x9000)&&(pace.isLastPhase())) lastErrorCode = ER_INCORRECT_CAN;
                 cc(rs);
 
                 // The response must be exactly one 7C object covering the whole data. Only a
@@ -400,7 +397,7 @@ namespace UaIdRLib
             int post80 = cmdData.Length - 1;
             // Strip the trailing zero padding. The loop stops at the 0x80 marker, which sits at
             // index post80 and is not copied.
-            while (post80 > 1 && cmdData[post80] == (byte)0) {post80--;}
+            while (post80 > 1 && cmdData[post80] == 0) {post80--;}
             byte[] realData = new byte[post80 - 1 + 2];
             Array.Copy(cmdData, 1, realData, 0, post80 - 1);
             cmdData = tlvExtract(0x99, rs.data);
@@ -420,7 +417,7 @@ namespace UaIdRLib
         {
             Response rs = null;
             int position = 0;
-            byte[] RSverified = new byte[0];
+            byte[] fileData = new byte[0];
             do
             {
                 if (position == 0)
@@ -485,7 +482,7 @@ namespace UaIdRLib
                     tlvSize = 1 + Ddec.DerGetTotalSize(new Pointer(rs.data, 1));
                 }
 
-                RSverified = new byte[tlvSize];
+                fileData = new byte[tlvSize];
                 int read = 0;
                 while (read < tlvSize)
                 {
@@ -508,25 +505,25 @@ namespace UaIdRLib
                     }
                     // read advances by the requested amount, not by the returned length, so a
                     // short read leaves zeros in the buffer.
-                    Array.Copy(rs.data, 0, RSverified, read, rs.data.Length);
+                    Array.Copy(rs.data, 0, fileData, read, rs.data.Length);
                     read += toread;
                 }
                 // Files 32 and 33 hold several elements in sequence. The loop keeps reading until
-                // a read at the next offset fails, and RSverified is replaced on each pass, so
+                // a read at the next offset fails, and fileData is replaced on each pass, so
                 // only the last element read is returned.
                 position += tlvSize;
             }
             while (dgID == 32 || dgID == 33); // double file - rezidence address and family status
 
             onProgress(progressStage++);
-            return RSverified;
+            return fileData;
         }
 
         /// <summary>
         /// Reader names that do not match are set to null rather than removed, and connect skips
         /// null entries. Returns how many names remain.
         /// </summary>
-        int filterHigspeed(String[] readers)
+        int filterHighspeed(String[] readers)
         {
             int num = 0;
             for (int i = 0; i < readers.Length; i++)
@@ -572,7 +569,7 @@ namespace UaIdRLib
                 {
                     if ((highspeedFlags & 1) != 0)
                     {
-                        int nidr = filterHigspeed(cidr);
+                        int nidr = filterHighspeed(cidr);
                         if (nidr == 0)
                         {
                             lastErrorCode = ER_NO_HIGHSPEED;
@@ -588,7 +585,7 @@ namespace UaIdRLib
 
             if ((highspeedFlags & 1) != 0)
             {
-                int nidr = filterHigspeed(cidr);
+                int nidr = filterHighspeed(cidr);
                 if (nidr == 0)
                 {
                     lastErrorCode = ER_NO_HIGHSPEED;
@@ -679,7 +676,6 @@ namespace UaIdRLib
 
         protected virtual void onProgress(int stage)
         {
-            ;
         }
 
         static String bin2hex(byte[] bin,int cnt)
@@ -1078,8 +1074,8 @@ namespace UaIdRLib
 
         public String getPersonalNumber() // РНОКПП владельца ДУЛ
         {
-            string _inn = idDatas.asString(11, "5F10");
-            if (_inn != null) return _inn;
+            string inn = idDatas.asString(11, "5F10");
+            if (inn != null) return inn;
             var MRZ = idDatas.asString(1, "5F1F");
             if (docFormat == 'I')
             {

@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 
 using BridaVia;
 using ArCryptolib;
@@ -41,7 +40,7 @@ namespace UaIdRLib
       keyLength = 0;
       DerSearchRec rec;
       DerFindElementInit(EFCardAccess, "U", out rec);
-      while (0 == DerFindNextElement(ref rec))
+      while (DerFindNextElement(ref rec) == DERRET_OK)
       {
         string oid;
         DerGetElementOid(rec.der, "SD", out oid);
@@ -71,9 +70,9 @@ namespace UaIdRLib
     {
       MessageDigestAlg alg;
       byte[] t = null;
-      if (mode == 2) { t = System.Text.Encoding.ASCII.GetBytes(password); } // CAN
-      if (mode == 131) { t = System.Text.Encoding.ASCII.GetBytes(password); } // PIN
-      if (mode == 1)
+      if (mode == MODE_CAN) { t = System.Text.Encoding.ASCII.GetBytes(password); } // CAN
+      if (mode == MODE_PIN1) { t = System.Text.Encoding.ASCII.GetBytes(password); } // PIN
+      if (mode == MODE_MRZ)
       { // MRZ
         alg = algs.getDigestAlg("1.3.14.3.2.26", null, null); // id_sha1
         alg.update(System.Text.Encoding.ASCII.GetBytes(password));
@@ -177,7 +176,7 @@ namespace UaIdRLib
 
 
 
-    public bool isLastPase()
+    public bool isLastPhase()
     {
       return phase >= 6;
     }
@@ -201,7 +200,7 @@ namespace UaIdRLib
 
     public ContentEncryptionAlg getSecmCryptAlg()
     {
-      if (!isLastPase()) { throw new InvalidOperationException(); }
+      if (!isLastPhase()) { throw new InvalidOperationException(); }
       return algs.getEncryptionAlg(mechOid, null, secmKeyEnc);
     }
 
@@ -209,7 +208,7 @@ namespace UaIdRLib
 
     public MessageDigestAlg getSecmMacAlg()
     {
-      if (!isLastPase()) { throw new InvalidOperationException(); }
+      if (!isLastPhase()) { throw new InvalidOperationException(); }
       return algs.getMacingAlg(mechOid, null, secmKeyMac);
     }
 
@@ -219,7 +218,7 @@ namespace UaIdRLib
     {
       int err;
       err = DerGetElementBuf(tNonce, "Y0", out cardNonce);
-      if (err != 0 || cardNonce.Length < 16) { throw new ArgumentException(); }
+      if (err != DERRET_OK || cardNonce.Length < 16) { throw new ArgumentException(); }
 
       ContentEncryptionAlg encAlg = algs.getEncryptionAlg(mechOid, null, passwordKey);
       encAlg.decryptFinal(cardNonce, 0, cardNonce.Length, cardNonce, 0);
@@ -237,7 +236,7 @@ namespace UaIdRLib
     {
       byte[] encodedIccQ;
       int err = DerGetElementBuf(tIccQ, "Y2", out encodedIccQ);
-      if (err != 0) { throw new ArgumentException(); }
+      if (err != DERRET_OK) { throw new ArgumentException(); }
       EcPoint iccQ = decodePk(encodedIccQ);
       if (!ecc.VerifyPublicKey(iccQ)) { throw new ArgumentException(); }
 
@@ -258,7 +257,7 @@ namespace UaIdRLib
     {
       byte[] encodedIccQ2;
       int err = DerGetElementBuf(tIccQ2, "Y4", out encodedIccQ2);
-      if (err != 0) { throw new ArgumentException(); }
+      if (err != DERRET_OK) { throw new ArgumentException(); }
       EcPoint iccQ2 = decodePk(encodedIccQ2);
       if (!ecc.VerifyPublicKeyPartial(iccQ2)) { throw new ArgumentException(); }
       if (pcdEfQ.Equals(iccQ2)) { throw new ArgumentException(); }
@@ -288,7 +287,7 @@ namespace UaIdRLib
     {
       byte[] iccToken;
       int err = DerGetElementBuf(tIccToken, "Y6", out iccToken);
-      if (err != 0) { throw new ArgumentException(); }
+      if (err != DERRET_OK) { throw new ArgumentException(); }
       // verify card token
       MessageDigestAlg tokenAlg = algs.getMacingAlg(mechOid, null, secmKeyMac);
       tokenAlg.update(constructAuthBase(encodePk(pcdEfQ)));
