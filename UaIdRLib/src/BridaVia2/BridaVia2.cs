@@ -72,12 +72,12 @@ namespace BridaVia2
 		}
 
 		/// <summary>
-		/// Doubling in GF(2^128): shift left one bit and, if the top bit was set, XOR 0x87 (135)
+		/// Doubling in GF(2^128): shift left one bit and, if the top bit was set, XOR 0x87
 		/// into the last byte.
 		/// </summary>
 		private void subkeyMulx(byte[] subkey)
 		{
-			int xor = (subkey[0] >> 7) * 135;
+			int xor = (subkey[0] >> 7) * 0x87;
 			for (int i = 0; i < 15; i++)
 			{
 				subkey[i] = (byte)((subkey[i] << 1) | (subkey[i + 1] >> 7));

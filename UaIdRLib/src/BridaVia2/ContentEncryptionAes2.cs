@@ -44,7 +44,7 @@ namespace BridaVia2
     if (param[0] == 0x30) {
      Array.Copy(param, 4, sync, 0, 16);
      if (param[1] > 18) {
-      feedBackLen = (int)param[param[1] + 1];
+      feedBackLen = param[param[1] + 1];
      }
     }
    }
@@ -96,11 +96,9 @@ namespace BridaVia2
 //
 //	returns  OID   -  string representing the OID of the Encrytion algorithm
 //  
-   int work;
    // The OID is picked by key bits plus mode, e.g. 192 + 2 (CBC) gives the ".22" arc. An unlisted
    // combination returns null.
-   work = keyLength + mode;
-   switch (work) {
+   switch (keyLength + mode) {
    // 128
     case 128 + 1: return "2.16.840.1.101.3.4.1.1";
     case 128 + 2: return "2.16.840.1.101.3.4.1.2";
@@ -345,16 +343,16 @@ namespace BridaVia2
     indataPos += indataSize - tailLength;
     indataSize = tailLength;
    }
-   byte[] lastBlock2 = cpt.TransformFinalBlock(indata, indataPos, indataSize);
+   byte[] finalBlock = cpt.TransformFinalBlock(indata, indataPos, indataSize);
   
    if (mode <= 2) { // padding uses a full block
-    Array.Copy(lastBlock2, 0, outdata, outdataPos + outSize, lastBlock2.Length);
-    outSize += lastBlock2.Length;
+    Array.Copy(finalBlock, 0, outdata, outdataPos + outSize, finalBlock.Length);
+    outSize += finalBlock.Length;
     return outSize;
    }
 
    if (indataSize > 0) { // cut padding
-    Array.Copy(lastBlock2, 0, outdata, outdataPos + outSize, indataSize);
+    Array.Copy(finalBlock, 0, outdata, outdataPos + outSize, indataSize);
     outSize += indataSize;
    }
 

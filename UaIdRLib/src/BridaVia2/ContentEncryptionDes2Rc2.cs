@@ -103,8 +103,7 @@ namespace BridaVia2
 //
 //	returns PARAM  -  byte array representing the encoded paramaters of an object of this class
 //  
-  byte[] param;
-  param = new byte[10];
+  byte[] param = new byte[10];
   param[0] = 0x04;  // octetstring
   param[1] = 8;
   sync.CopyTo(param, 2);
@@ -236,8 +235,7 @@ namespace BridaVia2
     dataSize = tailLength;
    }
 
-   byte[] lastBlock;
-   lastBlock = cpt.TransformFinalBlock(data, dataPos, dataSize);
+   byte[] lastBlock = cpt.TransformFinalBlock(data, dataPos, dataSize);
    outSize += lastBlock.Length;
    // With PKCS7 the final block is returned with the padding removed, so outSize can be smaller
    // than the input length.
@@ -305,8 +303,7 @@ namespace BridaVia2
     indataSize = tailLength;
    }
 
-   byte[] lastBlock;
-   lastBlock = cpt.TransformFinalBlock(indata, indataPos, indataSize);
+   byte[] lastBlock = cpt.TransformFinalBlock(indata, indataPos, indataSize);
    Array.Copy(lastBlock, 0, outdata, outdataPos + outSize, lastBlock.Length);
    Array.Clear(lastBlock,0,lastBlock.Length);
    outSize += lastBlock.Length;

@@ -8,7 +8,7 @@ namespace BridaVia2
 
 
 // -----------------------------------------------------------------------------
-// return a MacingAlgAlg  object  (key octets are encoded in the object)
+// return a MacingAlg object  (key octets are encoded in the object)
 //  if OID string does not specify a supported macing algorithm the request is
 //  passed to the base factory
 // 
@@ -29,10 +29,7 @@ namespace BridaVia2
    }   
 
    if (keyLen != 0) {
-    // keyLen & 496 keeps the bits that hold the key length and drops the low mode bits. Here
-    // keyLen is already a pure length. The 8 is passed to the MAC as well.
-    MessageDigestAlg result = new MacingAesCMAC(keyLen & 496, 8, param, keyOctets);
-    return result;
+    return new MacingAesCMAC(keyLen, 8, param, keyOctets);
    }   
 
    // The PACE .1 forms use a triple DES MAC with a 16-octet key. The suffix picks the padding:
@@ -100,8 +97,7 @@ namespace BridaVia2
       keyOctets = workOctets;
      }
      // Unlike the AES branch, the generated key buffer is not cleared after the object is built.
-     ContentEncryptionAlg result = new ContentEncryptionDes2Rc2(0, 16, 2, 0, param, keyOctets);   // DES family, CBC, no padding
-     return result;
+     return new ContentEncryptionDes2Rc2(0, 16, 2, 0, param, keyOctets);   // DES family, CBC, no padding
     }
    }
 
@@ -120,25 +116,25 @@ namespace BridaVia2
     return new MessageVerifierEcX962(sgOid, sgParams, cert, digestAlg);           
    }   
 
-   if ((sgOid.Equals("1.2.840.10045.4.3.1"))) {  
+   if (sgOid.Equals("1.2.840.10045.4.3.1")) {  
     MessageDigestAlg digestAlg = getDigestAlg("2.16.840.1.101.3.4.2.4", null, cert);        
     if (digestAlg == null)  return null;
     return new MessageVerifierEcX962(sgOid, sgParams, cert, digestAlg);           
    }   
 
-   if ((sgOid.Equals("1.2.840.10045.4.3.2"))) {  
+   if (sgOid.Equals("1.2.840.10045.4.3.2")) {  
     MessageDigestAlg digestAlg = getDigestAlg("2.16.840.1.101.3.4.2.1", null, cert);        
     if (digestAlg == null)  return null;
     return new MessageVerifierEcX962(sgOid, sgParams, cert, digestAlg);           
    }   
 
-   if ((sgOid.Equals("1.2.840.10045.4.3.3"))) {  
+   if (sgOid.Equals("1.2.840.10045.4.3.3")) {  
     MessageDigestAlg digestAlg = getDigestAlg("2.16.840.1.101.3.4.2.2", null, cert);        
     if (digestAlg == null)  return null;
     return new MessageVerifierEcX962(sgOid, sgParams, cert, digestAlg);           
    }   
 
-   if ((sgOid.Equals("1.2.840.10045.4.3.4"))) {  
+   if (sgOid.Equals("1.2.840.10045.4.3.4")) {  
     MessageDigestAlg digestAlg = getDigestAlg("2.16.840.1.101.3.4.2.3", null, cert);        
     if (digestAlg == null)  return null;
     return new MessageVerifierEcX962(sgOid, sgParams, cert, digestAlg);           

@@ -56,8 +56,8 @@ namespace BridaVia2
   // Only id-ecPublicKey is handled.
   if (!oid.Equals("1.2.840.10045.2.1")) return false;
   byte[] workBuf;
-  byte[] work2 = cert.getPublicKeyInfo();
-  if (Ddec.DerGetElementBuf(work2, "SSdx", out workBuf) != Ddec.DERRET_OK) return false;
+  byte[] publicKeyInfo = cert.getPublicKeyInfo();
+  if (Ddec.DerGetElementBuf(publicKeyInfo, "SSdx", out workBuf) != Ddec.DERRET_OK) return false;
   // Tag 6 is an OID naming a standard curve; otherwise the parameters are given explicitly as
   // prime, coefficients, order and base point.
   if (workBuf[0] == 6) {    // name of the curve
@@ -68,18 +68,18 @@ namespace BridaVia2
    BigInt p = new BigInt(elemBuf);
    if (!ecc.SetBaseField(p)) return false;
    if (Ddec.DerGetElementBuf(workBuf, "SisSQ", out elemBuf) != Ddec.DERRET_OK) return false;
-   BigInt a2 = new BigInt(elemBuf);
+   BigInt a = new BigInt(elemBuf);
    if (Ddec.DerGetElementBuf(workBuf, "SisSqQ", out elemBuf) != Ddec.DERRET_OK) return false;
-   BigInt a6 = new BigInt(elemBuf);
+   BigInt b = new BigInt(elemBuf);
    if (Ddec.DerGetElementBuf(workBuf, "SissqI", out elemBuf) != Ddec.DERRET_OK) return false;
    BigInt n = new BigInt(elemBuf);
-   if (!ecc.SetCurve(a2, a6, n)) return false;
+   if (!ecc.SetCurve(a, b, n)) return false;
    if (Ddec.DerGetElementBuf(workBuf, "SissQ", out elemBuf) != Ddec.DERRET_OK) return false;
    // The base point can be null here if it is not in the uncompressed form.
-   EcPoint r = decodeEcPoint(elemBuf);
-   if (!ecc.SetBasePoint(r)) return false;
+   EcPoint basePoint = decodeEcPoint(elemBuf);
+   if (!ecc.SetBasePoint(basePoint)) return false;
   }
-  if (Ddec.DerGetElementBuf(work2, "SsG", out workBuf) != Ddec.DERRET_OK) return false;
+  if (Ddec.DerGetElementBuf(publicKeyInfo, "SsG", out workBuf) != Ddec.DERRET_OK) return false;
   keyQ = decodeEcPoint(workBuf);
   return keyQ != null;
  }

@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using System.Text;
 using ArCryptolib;
 
 namespace DalriVel
@@ -9,10 +8,6 @@ namespace DalriVel
 
 	public class EccX962
 	{
-		/// <summary>
-		/// The PM_ ids double as size constants: PM_BP_P384r1 (16) is the word count of an element
-		/// array and the radix argument for BigInt parsing.
-		/// </summary>
 		public const int PM_NIST_P192 = 8;
 		public const int PM_BP_P192r1 = 9;
 		public const int PM_NIST_P256 = 12;
@@ -35,7 +30,7 @@ namespace DalriVel
 		/// </summary>
 		private const int NEGATIVE = 64 * 8 - 1;
 
-		private System.Security.Cryptography.RandomNumberGenerator Prng;
+		private RandomNumberGenerator Prng;
 
 		public EccX962() { }
 
@@ -74,7 +69,7 @@ namespace DalriVel
 		/// <summary>
 		/// Multiplies using magnitudes when b tests negative, then restores the sign.
 		/// </summary>
-		private BigInt MulABv4(BigInt a, BigInt b)
+		private BigInt MulSigned(BigInt a, BigInt b)
 		{
 			if (b.testBit(NEGATIVE))
 			{
@@ -106,7 +101,7 @@ namespace DalriVel
 				q = y.divide(x);
 				r = y.subtract(q.multiply(x));
 				y = x; x = r; r = a;
-				b = b.subtract(MulABv4(q, a)); a = b; b = r;
+				b = b.subtract(MulSigned(q, a)); a = b; b = r;
 			}
 
 			// The coefficient can end negative; one addition of mN brings it into 0..mN-1.
@@ -276,7 +271,7 @@ namespace DalriVel
 		private UInt32[] bigintToElement(BigInt a)
 		{
 			// Always 16 words (64 bytes); only the low 64 bytes of a are kept.
-			UInt32[] ret = new UInt32[PM_BP_P384r1];
+			UInt32[] ret = new UInt32[16];
 			byte[] val = a.toByteArray();
 			int len = val.Length;
 			if (len > 64) len = 64;
@@ -338,20 +333,20 @@ namespace DalriVel
 				case PM_NIST_P256:
 					// NIST P-256
 					keyLength = 256;
-					EcM = new BigInt("FFFFFFFF00000001000000000000000000000000FFFFFFFFFFFFFFFFFFFFFFFF", PM_BP_P384r1);
-					EcA = new BigInt("FFFFFFFF00000001000000000000000000000000FFFFFFFFFFFFFFFFFFFFFFFC", PM_BP_P384r1);
-					EcB = new BigInt("5AC635D8AA3A93E7B3EBBD55769886BC651D06B0CC53B0F63BCE3C3E27D2604B", PM_BP_P384r1);
-					EcN = new BigInt("FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551", PM_BP_P384r1);
+					EcM = new BigInt("FFFFFFFF00000001000000000000000000000000FFFFFFFFFFFFFFFFFFFFFFFF", 16);
+					EcA = new BigInt("FFFFFFFF00000001000000000000000000000000FFFFFFFFFFFFFFFFFFFFFFFC", 16);
+					EcB = new BigInt("5AC635D8AA3A93E7B3EBBD55769886BC651D06B0CC53B0F63BCE3C3E27D2604B", 16);
+					EcN = new BigInt("FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551", 16);
 					EcP = new EcPoint("6B17D1F2E12C4247F8BCE6E563A440F277037D812DEB33A0F4A13945D898C296", "4FE342E2FE1A7F9B8EE7EB4A7C0F9E162BCE33576B315ECECBB6406837BF51F5");
 					BpPresent = true;
 					break;
 				case PM_BP_P256r1:
 					// Brainpool P256r1
 					keyLength = 256;
-					EcM = new BigInt("A9FB57DBA1EEA9BC3E660A909D838D726E3BF623D52620282013481D1F6E5377", PM_BP_P384r1);
-					EcA = new BigInt("7D5A0975FC2C3057EEF67530417AFFE7FB8055C126DC5C6CE94A4B44F330B5D9", PM_BP_P384r1);
-					EcB = new BigInt("26DC5C6CE94A4B44F330B5D9BBD77CBF958416295CF7E1CE6BCCDC18FF8C07B6", PM_BP_P384r1);
-					EcN = new BigInt("A9FB57DBA1EEA9BC3E660A909D838D718C397AA3B561A6F7901E0E82974856A7", PM_BP_P384r1);
+					EcM = new BigInt("A9FB57DBA1EEA9BC3E660A909D838D726E3BF623D52620282013481D1F6E5377", 16);
+					EcA = new BigInt("7D5A0975FC2C3057EEF67530417AFFE7FB8055C126DC5C6CE94A4B44F330B5D9", 16);
+					EcB = new BigInt("26DC5C6CE94A4B44F330B5D9BBD77CBF958416295CF7E1CE6BCCDC18FF8C07B6", 16);
+					EcN = new BigInt("A9FB57DBA1EEA9BC3E660A909D838D718C397AA3B561A6F7901E0E82974856A7", 16);
 					EcP = new EcPoint("8BD2AEB9CB7E57CB2C4B482FFC81B7AFB9DE27E1E3BD23C23A4453BD9ACE3262", "547EF835C3DAC4FD97F8461A14611DC9C27745132DED8E545C1D54C72F046997");
 					BpPresent = true;
 					break;

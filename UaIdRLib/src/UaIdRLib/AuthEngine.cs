@@ -78,12 +78,12 @@ namespace UaIdRLib {
 
   Certificate cert = new Certificate(der.getEncoded());
  
-  string digestOid = null;
-  byte[] digestParams = null;
+  string sigOid = null;
+  byte[] signature = null;
 
-  string sigOid = cert.getPublicKeyAlgOid();
-  if ( sigOid == "1.2.840.10045.2.1") {  // ECC
-   digestOid = "1.2.840.10045.4.1";
+  string keyAlgOid = cert.getPublicKeyAlgOid();
+  if ( keyAlgOid == "1.2.840.10045.2.1") {  // ECC
+   sigOid = "1.2.840.10045.4.1";
    DerEncoder der2 = new DerEncoder();
    der2.SeqBegin();
    // The raw r||s form is re-encoded as DER SEQUENCE { INTEGER r, INTEGER s }, which is what the
@@ -94,21 +94,19 @@ namespace UaIdRLib {
    Array.Copy(rawSignature, rawSignature.Length / 2, workBuf, 0, workBuf.Length);
    der2.addBigintMSB(workBuf);
    der2.SeqEnd();
-   digestParams = der2.getEncoded();
+   signature = der2.getEncoded();
   }
-  if ( sigOid == "1.2.840.113549.1.1.1") {  // RSA
-   digestOid = "1.2.840.113549.1.1.5";
-   digestParams = rawSignature;
+  if ( keyAlgOid == "1.2.840.113549.1.1.1") {  // RSA
+   sigOid = "1.2.840.113549.1.1.5";
+   signature = rawSignature;
   }
   
-  // If the key is neither EC nor RSA, digestOid stays null, and the result depends on how the
+  // If the key is neither EC nor RSA, sigOid stays null, and the result depends on how the
   // factory handles a null OID.
-  MessageVerifierAlg verify = algs.getVerifierAlg(null, null, digestOid, null, cert);
-     if (verify == null) return false;
-     verify.update(nonce);
-     bool ret = verify.verify(digestParams);
-
-   return ret;
+  MessageVerifierAlg verifier = algs.getVerifierAlg(null, null, sigOid, null, cert);
+     if (verifier == null) return false;
+     verifier.update(nonce);
+     return verifier.verify(signature);
 }   // end of check
 
  }  // end of class
