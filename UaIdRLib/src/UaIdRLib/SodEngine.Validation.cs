@@ -22,7 +22,7 @@ internal partial class SodEngine
 
 		DerSearchRec rec;
 		DerFindElementInit(set_debug_USS, "U", out rec);
-		while (DerFindNextElement(ref rec) == 0)
+		while (DerFindNextElement(ref rec) == DERRET_OK)
 		{
 			byte[] crt = new byte[rec.size];
 			rec.der.CopyTo(crt, 0, rec.size);
@@ -53,11 +53,11 @@ internal partial class SodEngine
 
 	internal void AllowTestCertificates(bool allow)
 	{
-		if (allow == true)
+		if (allow)
 		{
 		DerSearchRec rec;
 		DerFindElementInit(set_test, "U", out rec);
-		while (DerFindNextElement(ref rec) == 0)
+		while (DerFindNextElement(ref rec) == DERRET_OK)
 		{
 			byte[] crt = new byte[rec.size];
 			rec.der.CopyTo(crt, 0, rec.size);
@@ -76,26 +76,26 @@ internal partial class SodEngine
 		signedByList.Clear();
 
 		string oid;
-		byte[] ss;
+		byte[] securityObject;
 
 		byte[] sod = idDatas.getData(29);
 		DerGetElementOid(sod, "E23SdESiuSD", out oid);
 		if (oid == null || oid != "2.23.136.1.1.1")
 			return false;
 
-		DerGetElementBuf(sod, "E23SdESiuSdEQs", out ss);
-		if (ss == null)
+		DerGetElementBuf(sod, "E23SdESiuSdEQs", out securityObject);
+		if (securityObject == null)
 			return false;
 
-		DerGetElementOid(ss, "SiSD", out oid);
+		DerGetElementOid(securityObject, "SiSD", out oid);
 
 		MessageDigestAlg digester = algs.getDigestAlg(oid, null, null);
-		if ((digester == null))
+		if (digester == null)
 			return false;
 
 		DerSearchRec rec;
-		DerFindElementInit(ss, "SisS", out rec);
-		while (DerFindNextElement(ref rec) == 0)
+		DerFindElementInit(securityObject, "SisS", out rec);
+		while (DerFindNextElement(ref rec) == DERRET_OK)
 		{
 			int fileTag;
 			DerGetElementInt(rec.der, "SI", out fileTag);
@@ -113,7 +113,7 @@ internal partial class SodEngine
 
 			byte[] realHash = digester.getDigest();
 
-			if ((new Pointer(realHash)).CompareTo(signedHash) == false)
+			if (!new Pointer(realHash).CompareTo(signedHash))
 				return false;
 			}
 		}
@@ -133,7 +133,7 @@ internal partial class SodEngine
 		{
 			cms = new CmsSigned(signedEncoded);
 			cms.verifyBegin(algs, null);
-			if (cms.verifyAll() == false)
+			if (!cms.verifyAll())
 				return false;
 
 			crtSigned = cms.getSigner(0).getCertificate();
@@ -144,11 +144,11 @@ internal partial class SodEngine
 		}
 		int resCode;
 
-		CertificateValidatorCache policy = new CertificateConstructedCache(
-			(CertificateFinder)trustedIcao,
+		CertificateValidatorCache validatorCache = new CertificateConstructedCache(
+			trustedIcao,
 			null, null);
 
-		CertificatePathValidator validator = new CertificatePathValidator(algs, policy);
+		CertificatePathValidator validator = new CertificatePathValidator(algs, validatorCache);
 
 		lastKeyID = crtSigned.getAuthorityKeyIdentifier();
 		if (!validator.validate(crtSigned, DateTime.Now,
@@ -191,7 +191,7 @@ internal partial class SodEngine
 		if (acc == 130)
 			return (p.Get(i + 1) & 0xFF) << 8 | (p.Get(i + 2) & 0xFF);
 		if (acc == 131)
-			return (p.Get(i + 1) & 0xFF) << 16 | (p.Get(i + 2) & 0xFF) << 8 | (p.Get(i + 3) & 0xFF); ;
+			return (p.Get(i + 1) & 0xFF) << 16 | (p.Get(i + 2) & 0xFF) << 8 | (p.Get(i + 3) & 0xFF);
 		if (acc == 132)
 			return (p.Get(i + 1) & 0xFF) << 24 | (p.Get(i + 2) & 0xFF) << 16 | (p.Get(i + 3) & 0xFF) << 8 | (p.Get(i + 4) & 0xFF);
 		return 0;
@@ -240,11 +240,11 @@ internal partial class SodEngine
 		if (!String.IsNullOrEmpty(onlineParams.signerCacheFolder))
 		{
 			CertstoreDir cache = new CertstoreDir(onlineParams.signerCacheFolder);
-			crtBin = ((CertificateFinder)cache).findCertificate(1, kid);
+			crtBin = cache.findCertificate(CertificateFinder.FCM_KEYID, kid);
 		}
 		if (crtBin == null && !String.IsNullOrEmpty(onlineParams.caList))
 		{
-			UriTransport proxy = new HttpTransport(onlineParams.proxyAddress, onlineParams.proxyPort,
+			UriTransport transport = new HttpTransport(onlineParams.proxyAddress, onlineParams.proxyPort,
 				onlineParams.proxyUser, onlineParams.proxyPassword);
 			string[] srcList = onlineParams.caList.Split(';');
 			foreach (string src in srcList)
@@ -253,19 +253,19 @@ internal partial class SodEngine
 				{
 					try
 					{
-						CertstoreCms nms = KeyStoreDAT.getCertificateChainCMP(proxy, src, kid, false ) ;
+						CertstoreCms chainStore = KeyStoreDAT.getCertificateChainCMP(transport, src, kid, false ) ;
 
-						if (nms != null)
+						if (chainStore != null)
 						{
-							byte[] found = ((CertificateFinder)nms).findCertificate(1, kid);
+							byte[] found = chainStore.findCertificate(CertificateFinder.FCM_KEYID, kid);
 							if (found != null)
 							{
 								Certificate newcrt = new Certificate(found);
 								crtBin = newcrt.getEncoded();
 								if (!String.IsNullOrEmpty(onlineParams.signerCacheFolder))
 								{
-									String cert_cache_file = Path.Combine(onlineParams.signerCacheFolder, CertstoreCms.makeCachingFilename(newcrt)) ;
-									File.WriteAllBytes(cert_cache_file, newcrt.getEncoded());
+									String cacheFile = Path.Combine(onlineParams.signerCacheFolder, CertstoreCms.makeCachingFilename(newcrt)) ;
+									File.WriteAllBytes(cacheFile, newcrt.getEncoded());
 								}
 								break;
 							}
@@ -281,9 +281,9 @@ internal partial class SodEngine
 		if (crtBin != null)
 		{
 			Certificate c = new Certificate(crtBin);
-		CertificateValidatorCache policy = new CertificateConstructedCacheNoCRL((CertificateFinder)trustedUaRoots, null, null) ;
+		CertificateValidatorCache validatorCache = new CertificateConstructedCacheNoCRL(trustedUaRoots, null, null) ;
 
-		CertificatePathValidator validator = new CertificatePathValidator(algs, policy);
+		CertificatePathValidator validator = new CertificatePathValidator(algs, validatorCache);
 
 		CertificateValidationPolicy stdPolicy = new UkraineStdPolicy();
 		int resCode;
@@ -321,7 +321,7 @@ internal partial class SodEngine
 		try
 		{
 			lastKeyID = (byte[])kid.Clone();
-			crt = ((CertificateFinder)trustedUa).findCertificate(1, kid);
+			crt = trustedUa.findCertificate(CertificateFinder.FCM_KEYID, kid);
 			if (crt == null)
 				crt = loadAndCheckUaExtCertificate(kid);
 			if (crt == null)

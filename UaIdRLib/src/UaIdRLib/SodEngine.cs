@@ -3,13 +3,9 @@ namespace UaIdRLib
     using System;
     using System.IO;
     using System.Collections.Generic;
-    using System.Security.Cryptography;
-    using System.Security.Cryptography.X509Certificates;
 
     using BridaVia;
     using BridaVia.Certificates;
-
-    using Org.BouncyCastle.X509.Store;
 
     internal partial class SodEngine
     {
