@@ -23,11 +23,11 @@ namespace PasID
         // it); the worker threads take and release it at each step, so they wait meanwhile.
         public static Mutex mutexObj = new Mutex();
 
-        public Thread myThread;   // frames -> recogniser -> MRZ
+        public Thread scanThread;   // frames -> recogniser -> MRZ
         public Thread findThread; // waits for the card
-        public volatile bool stopTread;
-        public volatile bool stopTread1;
-        public Process p;         // the recogniser while it runs
+        public volatile bool stopScan;
+        public volatile bool stopFind;
+        public Process recognizer;  // the recogniser while it runs
         public VideoCaptureDevice LocalWebCam;
         public bool CamExist;
 
@@ -54,7 +54,7 @@ namespace PasID
         void Page_Loaded(object sender, RoutedEventArgs e)
         {
             win = (MainWindow)Window.GetWindow(this);
-            if ((myThread != null && myThread.IsAlive) || (findThread != null && findThread.IsAlive))
+            if ((scanThread != null && scanThread.IsAlive) || (findThread != null && findThread.IsAlive))
             {
                 return;
             }
@@ -63,21 +63,21 @@ namespace PasID
 
         void Page_Unloaded(object sender, RoutedEventArgs e)
         {
-            stopTread = true;
-            stopTread1 = true;
+            stopScan = true;
+            stopFind = true;
         }
 
         void StartScan()
         {
             textStatus.Text = "Піднесіть до камери сторінку документа з машинозчитуваною зоною (MRZ).";
-            stopTread = false;
-            stopTread1 = false;
-            myThread = new Thread(ScanMrz);
-            myThread.IsBackground = true;
-            myThread.Start();
+            stopScan = false;
+            stopFind = false;
+            scanThread = new Thread(ScanMrz);
+            scanThread.IsBackground = true;
+            scanThread.Start();
         }
 
-        // myThread: runs the recogniser on the newest frame until an MRZ with valid check digits
+        // scanThread: runs the recogniser on the newest frame until an MRZ with valid check digits
         // is found, then stops the camera and starts findThread.
         void ScanMrz()
         {
@@ -86,7 +86,7 @@ namespace PasID
                 ShowError(EnumError.errCamConnect, "Камеру не знайдено. Підключіть камеру і спробуйте ще раз.");
                 return;
             }
-            while (!stopTread)
+            while (!stopScan)
             {
                 mutexObj.WaitOne();
                 mutexObj.ReleaseMutex();
@@ -106,7 +106,7 @@ namespace PasID
                         {
                             ShowError(EnumError.errCamBusy, "Камера не передає зображення: можливо, її використовує інша програма.");
                         }
-                        if (stopTread)
+                        if (stopScan)
                         {
                             return;
                         }
@@ -139,7 +139,7 @@ namespace PasID
                 }
 
                 string found = FindMrz(text);
-                if (found != null && !stopTread)
+                if (found != null && !stopScan)
                 {
                     mrz = found;
                     StopCamera();
@@ -158,7 +158,7 @@ namespace PasID
         {
             SetStatus("MRZ розпізнано. Покладіть документ на зчитувач карток.");
             DateTime start = DateTime.Now;
-            while (!stopTread1)
+            while (!stopFind)
             {
                 mutexObj.WaitOne();
                 mutexObj.ReleaseMutex();
@@ -167,7 +167,7 @@ namespace PasID
                 {
                     Dispatcher.Invoke(new Action(() =>
                     {
-                        if (!stopTread1)
+                        if (!stopFind)
                         {
                             win.frame.Content = win.pWait;
                             win.pData.ReadCard(ir, mrz);
@@ -184,7 +184,7 @@ namespace PasID
                 ShowError(DataPage.ErrorCode(er), DataPage.ErrorText(er));
                 Dispatcher.Invoke(new Action(() =>
                 {
-                    if (!stopTread1)
+                    if (!stopFind)
                     {
                         StartScan();
                     }
@@ -202,15 +202,15 @@ namespace PasID
             si.UseShellExecute = false;
             si.CreateNoWindow = true;
             si.RedirectStandardOutput = true;
-            if (p != null)
+            if (recognizer != null)
             {
-                p.Dispose();
+                recognizer.Dispose();
             }
-            p = new Process();
-            p.StartInfo = si;
-            p.Start();
-            string text = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
+            recognizer = new Process();
+            recognizer.StartInfo = si;
+            recognizer.Start();
+            string text = recognizer.StandardOutput.ReadToEnd();
+            recognizer.WaitForExit();
             return text;
         }
 
@@ -278,7 +278,7 @@ namespace PasID
                 framesSeen = false;
             }
             LocalWebCam = new VideoCaptureDevice(cams[0].MonikerString);
-            LocalWebCam.NewFrame += new NewFrameEventHandler(Cam_NewFrame);
+            LocalWebCam.NewFrame += Cam_NewFrame;
             LocalWebCam.Start();
             CamExist = true;
             return true;
@@ -289,7 +289,7 @@ namespace PasID
             if (CamExist)
             {
                 LocalWebCam.Stop();
-                LocalWebCam.NewFrame -= new NewFrameEventHandler(Cam_NewFrame);
+                LocalWebCam.NewFrame -= Cam_NewFrame;
                 CamExist = false;
             }
             bool stalled, seen;
@@ -300,7 +300,7 @@ namespace PasID
             }
         }
 
-        // Camera thread: keeps the newest frame for myThread and shows it on the page.
+        // Camera thread: keeps the newest frame for scanThread and shows it on the page.
         public void Cam_NewFrame(object sender, NewFrameEventArgs eventArgs)
         {
             Bitmap frame = new Bitmap(eventArgs.Frame);

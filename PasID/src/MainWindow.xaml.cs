@@ -74,14 +74,13 @@ namespace PasID
 				XmlSerializer xmlSerializer = new XmlSerializer(m_oConfig.GetType());
 				try
 				{
-					object obj = xmlSerializer.Deserialize((TextReader)streamReader);
-					m_oConfig = (Settings)obj;
+					m_oConfig = (Settings)xmlSerializer.Deserialize(streamReader);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					streamReader.Close();
-					MessagePage wtPage = new MessagePage(){ErrorText = { Text = "Помилка в налаштуваннях проксі-сервера."}}; 
-					wtPage.ShowDialog();
+					MessagePage messageBox = new MessagePage(){ErrorText = { Text = "Помилка в налаштуваннях проксі-сервера."}}; 
+					messageBox.ShowDialog();
 					return;
 				}
 				streamReader.Close();
@@ -95,12 +94,12 @@ namespace PasID
 					m_oConfig.SetDefaults();
 					SaveConfig(m_oConfig);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					m_oConfig.SetDefaults();
 				}
 			}
-			if (m_oConfig.SystemProxy == false)
+			if (!m_oConfig.SystemProxy)
 			{
 				try
 				{
@@ -119,10 +118,10 @@ namespace PasID
 						this.proxy = null;
 					}
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					MessagePage wtPage = new MessagePage(){ErrorText = { Text = "Помилка в налаштуваннях проксі-сервера."}}; 
-					wtPage.ShowDialog();
+					MessagePage messageBox = new MessagePage(){ErrorText = { Text = "Помилка в налаштуваннях проксі-сервера."}}; 
+					messageBox.ShowDialog();
 					return;
 				}
 			}
@@ -187,7 +186,7 @@ namespace PasID
 			if (type.IsSerializable)
 			{
 				XmlSerializer xmlSerializer = new XmlSerializer(type);
-				xmlSerializer.Serialize((TextWriter)streamWriter, (object)oConfig);
+				xmlSerializer.Serialize(streamWriter, oConfig);
 				streamWriter.Close();
 			}
 		}
@@ -199,16 +198,16 @@ namespace PasID
 			// request: TLS 1.2 only, and a certificate is accepted only with no policy errors.
 			ServicePointManager.Expect100Continue = true;
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-			ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)((param0, param1, param2, param3) => param3 == SslPolicyErrors.None);
+			ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => errors == SslPolicyErrors.None;
 			HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(new Uri("https://" + sHostCA));
 			wr.Proxy = proxy;
 			// True only when a response arrives through the current proxy. Any exception,
 			// including an HTTP error status, gives false.
 			try{
-				((HttpWebResponse)wr.GetResponse()).Close();
+				wr.GetResponse().Close();
 				return true;
 			}
-			catch (Exception x)
+			catch (Exception)
 			{
 				return false;
 			}
@@ -217,21 +216,21 @@ namespace PasID
 		protected override void OnClosed(EventArgs e)
 		{
 			// Stop flags are set before the aborts so the loops can also end by themselves.
-			mrzpage.stopTread=true;
-			mrzpage.stopTread1=true;
+			mrzpage.stopScan=true;
+			mrzpage.stopFind=true;
 			base.OnClosed(e);
 			// Each cleanup step has its own try, so one failure does not skip the rest.
-			try{mrzpage.myThread.Abort();}catch(Exception ex1){}
-			try{mrzpage.findThread.Abort();}catch(Exception ex2){}
-			try{pData.cardThread.Abort();}catch(Exception ex3){}
-			try{mrzpage.p.Kill();}catch(Exception ex4){}
+			try{mrzpage.scanThread.Abort();}catch(Exception){}
+			try{mrzpage.findThread.Abort();}catch(Exception){}
+			try{pData.cardThread.Abort();}catch(Exception){}
+			try{mrzpage.recognizer.Kill();}catch(Exception){}
 			try
 			{
 				mrzpage.LocalWebCam.Stop();
-				mrzpage.LocalWebCam.NewFrame-= new AForge.Video.NewFrameEventHandler(mrzpage.Cam_NewFrame);
+				mrzpage.LocalWebCam.NewFrame-= mrzpage.Cam_NewFrame;
 				mrzpage.CamExist=false;
 			}
-			catch(Exception ex5){}
+			catch(Exception){}
 			Application.Current.Shutdown();
 			exist=false;
 		}
