@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Windows;
 
 namespace PasID {
@@ -13,10 +12,10 @@ namespace PasID {
         public bool errWinShow1 = false;
 
         protected override void OnStartup(StartupEventArgs e) {
-            if(e.Args.Count() > 0) {
+            if(e.Args.Length > 0) {
                 // Accept exactly two arguments, "-a" followed by the XML path. Any other non-empty
                 // argument list requests shutdown with exit code 1.
-                if(e.Args.Count() == 2 && e.Args[0] == "-a") {
+                if(e.Args.Length == 2 && e.Args[0] == "-a") {
                     IsArg = true;
                     pathXML = e.Args[1];
                 }

@@ -2,11 +2,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;
 using System.IO;
-using PasID;
 using System.Windows.Media;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
-using System.Xml.Serialization;
 using System.Windows.Documents;
 
 
@@ -20,7 +18,7 @@ namespace PasID
         X509Certificate2 cert3;
         X509Certificate2 cert4;
 
-        TextBlock gr = new TextBlock();
+        TextBlock printText = new TextBlock();
 
         public CertificatePage()
         {
@@ -31,8 +29,8 @@ namespace PasID
 
         /// <summary>
         /// Fills up to four sections from the certificates whose mask byte is non-zero; maskData
-        /// and Heders are indexed in step with listCert, so maskData must be at least as long as
-        /// listCert, and a set mask byte past the fourth entry throws on Heders[i].
+        /// and headers are indexed in step with listCert, so maskData must be at least as long as
+        /// listCert, and a set mask byte past the fourth entry throws on headers[i].
         /// </summary>
         public void ShowData(byte[][] listCert, byte[] maskData)
         {
@@ -69,14 +67,14 @@ namespace PasID
 
           // Setting Text clears the inlines, so repeated calls rebuild the print text instead of
           // appending to it.
-          gr.Text =""; 
+          printText.Text =""; 
 
-          // i is the position in listCert, Heders and maskData; z counts only the sections shown,
+          // i is the position in listCert, headers and maskData; z counts only the sections shown,
           // so the first masked-in entry always fills the first block whatever its index.
           int i =0;
           int z = 0;
 
-          string[] Heders = { "Основні дані", "Адреса проживання", "Сімейний стан", "Номер ЄДДР" };
+          string[] headers = { "Основні дані", "Адреса проживання", "Сімейний стан", "Номер ЄДДР" };
           foreach (byte[] a in listCert)
           {
               // A zero mask byte skips the certificate entirely, but i still advances so headers
@@ -86,7 +84,7 @@ namespace PasID
                   switch (z)
                   {
                       case 0:
-                          Title1.Content = Heders[i];
+                          Title1.Content = headers[i];
                           // Certificate fields keep their value from an earlier call when fewer
                           // sections are shown; the matching buttons are hidden, so they cannot be
                           // opened.
@@ -99,20 +97,20 @@ namespace PasID
 
                           // The print text is built in the same order as the screen sections, with
                           // a blank line after each section.
-                          gr.Inlines.Add(new Run(Title1.Content.ToString()));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title1_1.Content.ToString()+"       "+ label1_1.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title1_2.Content.ToString() + "       " + label1_2.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title1_3.Content.ToString() + "       " + label1_3.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title1.Content.ToString()));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title1_1.Content.ToString()+"       "+ label1_1.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title1_2.Content.ToString() + "       " + label1_2.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title1_3.Content.ToString() + "       " + label1_3.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new LineBreak());
                           
                           break;
                       case 1:
 
-                          Title2.Content = Heders[i];
+                          Title2.Content = headers[i];
                           Title2.Visibility= Visibility.Visible;
 						  Title2_1.Visibility = Visibility.Visible;
 						  Title2_2.Visibility = Visibility.Visible;
@@ -133,15 +131,15 @@ namespace PasID
 
 
 
-                           gr.Inlines.Add(new Run(Title2.Content.ToString()));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title2_1.Content.ToString() + "       " + Label2_1.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title2_2.Content.ToString() + "       " + Label2_2.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title2_3.Content.ToString() + "       " + Label2_3.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new LineBreak());
+                           printText.Inlines.Add(new Run(Title2.Content.ToString()));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title2_1.Content.ToString() + "       " + Label2_1.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title2_2.Content.ToString() + "       " + Label2_2.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title2_3.Content.ToString() + "       " + Label2_3.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new LineBreak());
                           
 
 
@@ -149,8 +147,7 @@ namespace PasID
                           break;
 
                       case 2:
-                          Title3.Content = Heders[i];
-                          Title3.Content = Heders[i];
+                          Title3.Content = headers[i];
                           Title3.Visibility= Visibility.Visible;
 						  Title3_1.Visibility = Visibility.Visible;
 						  Title3_2.Visibility = Visibility.Visible;
@@ -173,15 +170,15 @@ namespace PasID
 
 
 
-                            gr.Inlines.Add(new Run(Title3.Content.ToString()));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title3_1.Content.ToString() + "       " + Label3_1.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title3_2.Content.ToString() + "       " + Label3_2.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title3_3.Content.ToString() + "       " + Label3_3.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new LineBreak());
+                            printText.Inlines.Add(new Run(Title3.Content.ToString()));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title3_1.Content.ToString() + "       " + Label3_1.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title3_2.Content.ToString() + "       " + Label3_2.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title3_3.Content.ToString() + "       " + Label3_3.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new LineBreak());
 
                           
 
@@ -190,8 +187,7 @@ namespace PasID
 
                       case 3:
 
-                          Title4.Content = Heders[i];
-                          Title4.Content = Heders[i];
+                          Title4.Content = headers[i];
                           Title4.Visibility= Visibility.Visible;
 						  Title4_1.Visibility = Visibility.Visible;
 						  Title4_2.Visibility = Visibility.Visible;
@@ -210,16 +206,16 @@ namespace PasID
                           Button4.Visibility= Visibility.Visible;
 
 
-                            gr.Inlines.Add(new Run(Title4.Content.ToString()));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title4_1.Content.ToString() + "       " + Label4_1.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title4_2.Content.ToString() + "       " + Label4_2.Text));
-                          gr.Inlines.Add(new LineBreak());
-                          gr.Inlines.Add(new Run(Title4_3.Content.ToString() + "       " + Label4_3.Text));
+                            printText.Inlines.Add(new Run(Title4.Content.ToString()));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title4_1.Content.ToString() + "       " + Label4_1.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title4_2.Content.ToString() + "       " + Label4_2.Text));
+                          printText.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new Run(Title4_3.Content.ToString() + "       " + Label4_3.Text));
                           // The last section has no trailing blank line because nothing follows
                           // it.
-                          gr.Inlines.Add(new LineBreak());
+                          printText.Inlines.Add(new LineBreak());
                           
                           break;
                       
@@ -304,22 +300,19 @@ namespace PasID
             PrintDialog printDialog = new PrintDialog();
 
             
-            bool? returnResult = printDialog.ShowDialog();
-            
-            
-            if (returnResult == true)
+            if (printDialog.ShowDialog() == true)
             {
-                // gr is never placed in the page's visual tree, so it must be measured and
+                // printText is never placed in the page's visual tree, so it must be measured and
                 // arranged by hand before PrintVisual, or it would print with no layout.
-                gr.Margin = new Thickness (5);
-                gr.TextWrapping= TextWrapping.Wrap;
+                printText.Margin = new Thickness (5);
+                printText.TextWrapping= TextWrapping.Wrap;
                 // Enlarges the printed text by 20% in both directions.
-                gr.LayoutTransform = new ScaleTransform(1.2, 1.2);
+                printText.LayoutTransform = new ScaleTransform(1.2, 1.2);
                 Size pageSize = new Size(printDialog.PrintableAreaWidth, printDialog.PrintableAreaHeight);
-                gr.Measure(pageSize);
+                printText.Measure(pageSize);
                 // The 50 unit offset moves the text away from the edge of the printable area.
-                gr.Arrange(new Rect(50, 50, pageSize.Width, pageSize.Height));
-                printDialog.PrintVisual(gr, "Друк");
+                printText.Arrange(new Rect(50, 50, pageSize.Width, pageSize.Height));
+                printDialog.PrintVisual(printText, "Друк");
 
             }
          

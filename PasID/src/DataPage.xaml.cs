@@ -133,7 +133,7 @@ namespace PasID
                 { "Індивідуальний номер", od.IndividualNumberD },
                 { "Адреса реєстрації", od.AdressRegistrationD },
                 { "Сімейний стан", od.MaritalStatusD },
-                { "MRZ", od.MZZD },
+                { "MRZ", od.MrzD },
             };
             gridData.Children.Clear();
             gridData.RowDefinitions.Clear();

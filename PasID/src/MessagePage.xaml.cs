@@ -1,5 +1,4 @@
 using System.Windows;
-using System;
 
 namespace PasID
 {
@@ -27,27 +26,25 @@ namespace PasID
             if (message.Contains("надішліть")||message.Contains("сайтів"))
             {
                 //попередження
-
-                messageBox.imgErr.Visibility = Visibility.Hidden;
                 // Texts containing "надішліть" or "сайтів" count as warnings and never take the
                 // mutex.
+                messageBox.imgErr.Visibility = Visibility.Hidden;
                 messageBox.imgWarn.Visibility = Visibility.Visible;
             }
             else
             {
                 //помилка
                 messageBox.imgErr.Visibility = Visibility.Visible;
-                // Errors hold MrzPage.mutexObj, which blocks this thread until another holder
-                // releases it, while the dialog is open.
                 messageBox.imgWarn.Visibility = Visibility.Hidden;
 
+                // Errors hold MrzPage.mutexObj, which blocks this thread until another holder
+                // releases it, while the dialog is open.
                 //доставляем роботу  вікна сканування поки порколюеться не закриеться вікно помилки
                 MrzPage.mutexObj.WaitOne();
             }
 
             //высвечуем вікно
-            if (messageBox.ShowDialog() == true) return MessageBoxResult.OK;
-            // The result is always OK, whatever ShowDialog returns.
+            messageBox.ShowDialog();
             return MessageBoxResult.OK;
         }
 

@@ -7,7 +7,7 @@ namespace PasID
 	public class OutData
 	{
 		[XmlElement("Error")]
-		public int Error1;
+		public int Error;
 
 		[XmlElement("Surname")]
 		public string SurnameD="Інформація відсутня";
@@ -58,7 +58,7 @@ namespace PasID
 		public string IndividualNumberD="Інформація відсутня";
 
 		[XmlElement("MRZ")]
-		public string MZZD="Інформація відсутня";
+		public string MrzD="Інформація відсутня";
 
 		[XmlElement("Photo")]
 		public string photo="Інформація відсутня";
@@ -76,7 +76,7 @@ namespace PasID
 		/// </summary>
 		public OutData(int err)
 		{
-			this.Error1=err;
+			this.Error=err;
 		}
 
 		/// <summary>
@@ -85,12 +85,12 @@ namespace PasID
 		/// </summary>
 		public OutData(UaIdRLib.IdCardReader ir)
 		{
-			this.Error1 = 0;
+			this.Error = 0;
 
 			if(ir.getMRZ() != null)
 			{
 				string str = ir.getMRZ();
-				this.MZZD=str;
+				this.MrzD=str;
 				if(str != null)
 				{
 					string mrzNum="";
@@ -127,50 +127,50 @@ namespace PasID
 				string strTemp1 = "";
 				// Surname and given name are cut from the text before the first comma. A comma at
 				// index 0, or no comma, uses the whole string.
-				int coma = strTemp.IndexOf(","); // delete the part after first coma
-				if(coma>0)
+				int comma = strTemp.IndexOf(","); // delete the part after first comma
+				if(comma>0)
 				{
-					strTemp1 = strTemp.Substring(0, coma);
+					strTemp1 = strTemp.Substring(0, comma);
 				}
 				else
 				{
 					strTemp1 = strTemp;
 				}
 
-				int coma1 = -1;
+				int surnameEnd = -1;
 
 				if(ir.getSurname() != null)
 				{
 					string str1 = ir.getSurname();
 					// The surname word count is its '<'-separated parts minus its hyphens. The
 					// loop moves to that space, e.g. "A<B" with no hyphen gives 2 and stops at the
-					// second space. Without a surname, coma1 stays -1 and the names keep their
+					// second space. Without a surname, surnameEnd stays -1 and the names keep their
 					// placeholders.
 					int spaces = str1.Split('<').Length;
-					int wiseSpaces = str1.Split('-').Length -1;
-					spaces = spaces - wiseSpaces;
+					int hyphens = str1.Split('-').Length -1;
+					spaces = spaces - hyphens;
 					for (int i = 0; i < spaces; i++)
 					{
-						coma1 = strTemp1.IndexOf(" ", coma1+1);
+						surnameEnd = strTemp1.IndexOf(" ", surnameEnd+1);
 					}
-					if(coma1 >= 0)
+					if(surnameEnd >= 0)
 					{
-						this.SurnameD=strTemp1.Substring(0, coma1);
+						this.SurnameD=strTemp1.Substring(0, surnameEnd);
 					}
 				}
 				if(ir.getGivenName() != null)
 				{
-					// Depends on coma1 from the surname block above, so that block must run first.
+					// Depends on surnameEnd from the surname block above, so that block must run first.
 					// The given name is everything after that space.
-					if(coma1 >= 0)
+					if(surnameEnd >= 0)
 					{
-						this.NameData=strTemp1.Substring(coma1+1);
+						this.NameData=strTemp1.Substring(surnameEnd+1);
 					}
 		
 				}
 				// The full name keeps every part, with each comma shown as " /".
 				strTemp = strTemp.Replace(",", " /");
-				this.FullNameD = strTemp; ;
+				this.FullNameD = strTemp;
 			}
 			else
 			{

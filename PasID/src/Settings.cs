@@ -14,7 +14,6 @@ namespace PasID
 		[XmlIgnore]
 		public bool SystemProxy{ get; set;} = true;
 
-		private int port;
 		/// <summary>
 		/// A single space marks an unset value. Getters and setters turn null or empty into " ", so
 		/// the strings are never null when serialized.
@@ -109,10 +108,10 @@ namespace PasID
 				return null;
 			}
 
-			IWebProxy proxy = (IWebProxy)new WebProxy(ProxyHost, ProxyPort);
+			IWebProxy proxy = new WebProxy(ProxyHost, ProxyPort);
 			if (ProxyLogin != "")
 			{
-				proxy.Credentials = (ICredentials)new NetworkCredential(this.ProxyLogin, this.ProxyPass);
+				proxy.Credentials = new NetworkCredential(this.ProxyLogin, this.ProxyPass);
 			}
 			return proxy;
 		}

@@ -1,6 +1,4 @@
-using System;
 using System.Windows; 
-using System.Windows.Controls;
 using System.Windows.Navigation;
 using System.Diagnostics;
 
@@ -33,9 +31,6 @@ namespace PasID
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            bool? t = chAsk.IsChecked;
-            if(t.Value == true)
-            { }
             // Setting a non-null DialogResult closes the dialog, so OK closes it and reports the
             // inverted checkbox.
             DialogResult = chAsk.IsChecked!=null ? (bool)!chAsk.IsChecked:null;
