@@ -784,10 +784,10 @@ namespace UaIdRLib
                     {
                         try
                         {
-                            byte[] rs = readDataGroup(n);
-                            if (rs != null && rs.Length > 0)
+                            byte[] data = readDataGroup(n);
+                            if (data != null && data.Length > 0)
                             {
-                                idDatas.setData(n, rs);
+                                idDatas.setData(n, data);
                             }
                         }
                         catch
@@ -972,14 +972,14 @@ namespace UaIdRLib
             if (s == null) { return null; }
             // The century is inferred from the first two digits of the personal number. Any other
             // prefix leaves the date at 6 digits.
-            var ss = getPersonalNumber();
-            if (ss != null)
+            var personalNumber = getPersonalNumber();
+            if (personalNumber != null)
             {
-                if (ss.StartsWith("19"))
+                if (personalNumber.StartsWith("19"))
                 {
                     s = "19" + s;
                 }
-                if (ss.StartsWith("20"))
+                if (personalNumber.StartsWith("20"))
                 {
                     s = "20" + s;
                 }
@@ -1119,34 +1119,34 @@ namespace UaIdRLib
         {
             var MRZ = idDatas.asString(1, "5F1F");
             var issued = getIssuingDate();
-            string w = null;
+            string expiry = null;
             if (docFormat == 'I')
             {
-                w = MRZ.Substring(38, 6);
+                expiry = MRZ.Substring(38, 6);
             }
             if (docFormat == 'P')
             {
-                w = MRZ.Substring(65, 6);
+                expiry = MRZ.Substring(65, 6);
             }
             // Without an issue date, the expiry year is simply assumed to be in the 2000s.
-            if (w == null || issued == null)
-                return "20" + w;
+            if (expiry == null || issued == null)
+                return "20" + expiry;
 
             // The century is taken from the issue date. If the expiry would come before issuance,
             // the century is incremented. Example: issued 2095..., MRZ 050101 gives 20050101,
             // which becomes 21050101.
-            w = issued.Substring(0, 2) + w;
-            if (w.CompareTo(issued) < 0)
+            expiry = issued.Substring(0, 2) + expiry;
+            if (expiry.CompareTo(issued) < 0)
             {
-                StringBuilder sb = new StringBuilder(w);
+                StringBuilder sb = new StringBuilder(expiry);
                 sb[1]++;
                 if (sb[1] > '9')
                 {
                     sb[1] = '0'; sb[0]++;
                 }
-                w = sb.ToString();
+                expiry = sb.ToString();
             }
-            return w;
+            return expiry;
         }
 
         public byte[] getPortrait()
